@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Threading;
 using ClientNodeLib.ServerNodeLib;
 using CommonLib;
+using CommonLib.LogicObjects;
 using System.Security.Cryptography;
 
 namespace ClientNodeLib

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CommonLib;
+using CommonLib.LogicObjects;
 using System.Threading;
 using ClientNodeLib.ServerNodeLib;
 using System.IO;

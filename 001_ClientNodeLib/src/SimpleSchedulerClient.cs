@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.IO;
 using ClientNodeLib.ServerNodeLib;
 using CommonLib;
+using CommonLib.LogicObjects;
 using System.Net;
 
 namespace ClientNodeLib

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Xml.Serialization;
 using System.Security.Cryptography;
 using CommonLib;
+using CommonLib.LogicObjects;
 using System.ServiceModel.Channels;
 
 namespace ServerNodeLib

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace ServerNodeLib {
+namespace CommonLib.LogicObjects {
     /// <summary>
     /// This class represents the results of a specific execute command. Each
     /// command that runs will generate some results and we need to store and manage this data.

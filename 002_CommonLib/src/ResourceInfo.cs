@@ -1,7 +1,7 @@
 using System.Runtime.Serialization;
 using System.ComponentModel;
 
-namespace ServerNodeLib {
+namespace CommonLib.LogicObjects {
     /// <summary>
     /// Describes one file to transfer: target name, size, hash and chunk size.
     /// </summary>
