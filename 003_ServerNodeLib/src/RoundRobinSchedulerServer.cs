@@ -128,15 +128,7 @@ namespace ServerNodeLib
                 ServiceMetadataBehavior smb = SchedulerServerHost.Description.Behaviors.Find<ServiceMetadataBehavior>();
                 if (smb == null)
                     smb = new ServiceMetadataBehavior();
-                smb.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
                 SchedulerServerHost.Description.Behaviors.Add(smb);
-
-                // Add MEX endpoint
-                SchedulerServerHost.AddServiceEndpoint(
-                  "IMetadataExchange",
-                  MetadataExchangeBindings.CreateMexTcpBinding(),
-                  "mex"
-                );
 
                 //Start the thread
                 SchedulerServerHost.Open();
