@@ -18,24 +18,25 @@ namespace SchedulerTests
     /// </summary>
     public class SchedulerFixture : IDisposable
     {
-        public readonly string Dir;
         public readonly string Address;
         public readonly RoundRobinSchedulerServer Server;
-        readonly string previousDir;
 
         public SchedulerFixture()
         {
-            Dir = Path.Combine(Path.GetTempPath(), "scheduler-" + Guid.NewGuid());
-            Directory.CreateDirectory(Dir);
-            previousDir = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(Dir);
+            string dir = Path.Combine(Path.GetTempPath(), "scheduler-" + Guid.NewGuid());
+            Directory.CreateDirectory(dir);
+            Directory.SetCurrentDirectory(dir);
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Address = "net.tcp://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/SchedulerServer";
             listener.Stop();
-            // Settings are saved whenever they change, so each test starts from the defaults.
+            // Settings are saved whenever one changes. Under Mono, Reset() keeps saved values but
+            // gives each setting a value to save (else it is saved empty); those that tests
+            // change are set here.
             ServerNodeSettings.Default.Reset();
             ServerNodeSettings.Default.SchedulerServerWcfUrl = Address;
+            ServerNodeSettings.Default.NodeTimeout = TimeSpan.FromMinutes(1);
+            ServerNodeSettings.Default.RefreshLoopSleep = TimeSpan.FromSeconds(1);
             Server = new RoundRobinSchedulerServer();
         }
 
@@ -46,18 +47,18 @@ namespace SchedulerTests
         }
 
         /// <summary>
-        /// A template of batches [start, end) that run the commands on in.txt ("input") and send back
-        /// out_{i}.txt, with result_{i} as result file.
+        /// A template of batches [start, end) that run the commands on in.txt (the server's
+        /// source.txt, "input") and send back out_{i}.txt, with result_{i} as result file.
         /// </summary>
         public BatchTemplate Template(int start, int end, params BatchCommand[] commands)
         {
-            File.WriteAllText("in.txt", "input");
+            File.WriteAllText("source.txt", "input");
             BatchTemplate t = new BatchTemplate();
             t.StartConfigIndex = start;
             t.EndConfigIndex = end;
             t.BaseBatch = new Batch();
             t.BaseBatch.LogFilenameFormat = "result_{i}";
-            t.BaseBatch.BatchResources.Add(new BatchResource { ClientPath = "in.txt", ServerPath = "in.txt" });
+            t.BaseBatch.BatchResources.Add(new BatchResource { ClientPath = "in.txt", ServerPath = "source.txt" });
             t.BaseBatch.ReturnResources.Add(new BatchResource { ClientPath = "out_{i}.txt", ServerPath = "out_{i}.txt" });
             t.BaseBatch.BatchCommands.AddRange(commands);
             return t;
@@ -94,7 +95,6 @@ namespace SchedulerTests
         public virtual void Dispose()
         {
             Server.Stop();
-            Directory.SetCurrentDirectory(previousDir);
         }
     }
 }

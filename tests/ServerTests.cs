@@ -98,7 +98,7 @@ namespace SchedulerTests
             ResourceInfo resource = Assert.Single(info.BatchResources);
             Assert.Equal("in.txt", resource.DestName);
             Assert.Equal(5, resource.DestSize);
-            Assert.Equal(Convert.ToBase64String(MD5.Create().ComputeHash(File.ReadAllBytes("in.txt"))), resource.Md5Hash);
+            Assert.Equal(Convert.ToBase64String(MD5.Create().ComputeHash(File.ReadAllBytes("source.txt"))), resource.Md5Hash);
             Assert.Equal("cat", Assert.Single(info.Commands).Command);
             Assert.Equal("out_0.txt", Assert.Single(info.ReturnResources).DestName);
             Assert.Equal(node, Server.GetNodeRunningBatch(info.BatchId));
@@ -111,7 +111,7 @@ namespace SchedulerTests
             Server.AddBatchTemplate(Template(0, 1), "");
             byte[] content = new byte[40000];
             new Random(1).NextBytes(content);
-            File.WriteAllBytes("in.txt", content);
+            File.WriteAllBytes("source.txt", content);
             Server.Start();
             ISchedulerServer channel = Channel();
             Guid batch = Batches(Server)[0].BatchId;

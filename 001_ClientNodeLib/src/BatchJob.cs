@@ -237,13 +237,13 @@ namespace ClientNodeLib
                             command.Arguments 
                         );
                     }
-                    process = new Process();
-                    process.StartInfo = new ProcessStartInfo(
+                    process = null;
+                    ProcessStartInfo startInfo = new ProcessStartInfo(
                         command.Command,
                         command.Arguments
                     );
-                    process.StartInfo.WorkingDirectory = command.Path;
-                    process.Start();
+                    startInfo.WorkingDirectory = command.Path;
+                    process = Process.Start(startInfo);
                     int timeout = timeoutMs;
                     while(timeout >= 0)
                     {
