@@ -109,6 +109,28 @@ namespace SchedulerTests
         }
 
         [Fact]
+        public void QueuedResultIsSentOnceTheServerCanBeReached()
+        {
+            Server.AddBatchTemplate(Template(0, 1), "run");
+            Guid batch = Server.GetAvailableBatchJob(Server.AnnounceMyself("a")).BatchId;
+            ResultCommunicationDispatcher dispatcher = new ResultCommunicationDispatcher();
+            GC.SuppressFinalize(dispatcher);
+            dispatcher.EnqueueMessage(new ResultInfo { BatchId = batch, IsSuccess = true }, new List<ResourceInfo>());
+            dispatcher.Start();
+            try
+            {
+                // Its first try finds nothing listening on the server's address.
+                Thread.Sleep(2000);
+                Server.Start();
+                Assert.True(WaitFor(() => Server.TotalBatches == 0, 25));
+            }
+            finally
+            {
+                dispatcher.Stop();
+            }
+        }
+
+        [Fact]
         public void NodeObeysKillJobAndChangeSettingFromTheServer()
         {
             ClientNodeSettings.Default.AllowServerControl = true;

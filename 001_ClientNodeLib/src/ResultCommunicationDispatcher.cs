@@ -5,6 +5,7 @@ using CommonLib.LogicObjects;
 using System.Threading;
 using ClientNodeLib.ServerNodeLib;
 using System.IO;
+using System.ServiceModel;
 using System.Xml.Serialization;
 
 namespace ClientNodeLib
@@ -195,7 +196,9 @@ namespace ClientNodeLib
                         client = SimpleSchedulerClient.BuildWcfClient();
                         if (client == null)
                         {
-                            break;
+                            throw new CommunicationException(
+                                "Error connecting to server: check address"
+                            );
                         }
 
                         List<ResultQueueItem> unsentPosts = new List<ResultQueueItem>();
