@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using CommonLib;
 using CommonLib.LogicObjects;
 using ServerNodeLib;
@@ -106,6 +107,21 @@ namespace SchedulerTests
         }
 
         [Fact]
+        public void HandingOutBatchesWhileNodesReportAndReadTheFilesDoesNotBlock()
+        {
+            Server.AddBatchTemplate(Template(0, 300), "");
+            Guid a = Server.AnnounceMyself("a");
+            Guid b = Server.AnnounceMyself("b");
+            Guid last = Batches(Server).Last().BatchId;
+            using (new FileStream("source.txt", FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Task handOut = Task.Run(() => { for (int k = 0; k < 300; k++) Assert.NotNull(Server.GetAvailableBatchJob(a)); });
+                Task report = Task.Run(() => { while (!handOut.IsCompleted) Server.SetStatus(b, new NodeStatus { BatchId = last }); });
+                Assert.True(Task.WaitAll(new[] { handOut, report }, 30000));
+            }
+        }
+
+        [Fact]
         public void GetResourceChunkRebuildsTheFileOverTheWire()
         {
             Server.AddBatchTemplate(Template(0, 1), "");
@@ -117,8 +133,9 @@ namespace SchedulerTests
             Guid batch = Batches(Server)[0].BatchId;
 
             List<byte> rebuilt = new List<byte>();
-            for (int chunk = 0; chunk < 3; chunk++)
-                rebuilt.AddRange(channel.GetResourceChunk(batch, "IN.TXT", chunk));
+            using (new FileStream("source.txt", FileMode.Open, FileAccess.Read, FileShare.Read))
+                for (int chunk = 0; chunk < 3; chunk++)
+                    rebuilt.AddRange(channel.GetResourceChunk(batch, "IN.TXT", chunk));
             Assert.Equal(content, rebuilt.ToArray());
             Assert.Null(channel.GetResourceChunk(batch, "in.txt", 3));
             Assert.Null(channel.GetResourceChunk(batch, "other.txt", 0));
@@ -191,6 +208,27 @@ namespace SchedulerTests
             Assert.Equal(1, Server.TotalBatches);
             Server.KillNode(b);
             Assert.Equal(new List<Guid> { a }, Server.GetAllNodes());
+        }
+
+        [Fact]
+        public void ResettingABatchWhileItsNodeLeavesDoesNotBlock()
+        {
+            Server.AddBatchTemplate(Template(0, 1), "");
+            for (int k = 0; k < 300; k++)
+                Server.AnnounceMyself("n" + k);
+            Guid batch = Batches(Server)[0].BatchId;
+            Task leave = Task.Run(() =>
+            {
+                for (int k = 0; k < 300; k++)
+                {
+                    Guid u = Server.AnnounceMyself("u");
+                    Server.GetAvailableBatchJob(u);
+                    Server.SetStatus(u, new NodeStatus { BatchId = batch, State = NodeState.Running });
+                    Server.UnAnnounceMyself(u);
+                }
+            });
+            Task reset = Task.Run(() => { while (!leave.IsCompleted) Server.ResetBatch(batch); });
+            Assert.True(Task.WaitAll(new[] { reset, leave }, 30000));
         }
 
         [Fact]

@@ -349,6 +349,7 @@ namespace ServerNodeLib
         {
             try
             {
+                lock (nodes)
                 lock (batches)
                 {
                     foreach (DataRow dr in batches.Rows)
@@ -402,7 +403,7 @@ namespace ServerNodeLib
                     return null;
                 lock (fileHnd)
                 {
-                    using (FileStream resourceStream = new FileStream(fileHnd.ServerPath, FileMode.Open))
+                    using (FileStream resourceStream = new FileStream(fileHnd.ServerPath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         int maxChunkNum = (int)(resourceStream.Length / ServerNodeSettings.Default.TransferChunkSize);
 
@@ -497,7 +498,7 @@ namespace ServerNodeLib
                     //Update idle count and find the batch that the node completed
                     
                     b.NodeId = Guid.Empty;
-                    idleNodes--;
+                    Interlocked.Increment(ref idleNodes);
                     //Delete the batch
                     lock (batches)
                     {
@@ -650,6 +651,7 @@ namespace ServerNodeLib
             Batch b = GetBatch(batchId);
             if( b == null )
                 return;
+            lock( nodes )
             lock( b )
             {
                 KillBatchOnNode(b.NodeId);
@@ -777,7 +779,7 @@ namespace ServerNodeLib
         }
         private void CountQueuedBatches()
         {
-            queuedBatches = 0;
+            int queued = 0;
             DateTime now = DateTime.Now;
             lock (batches)
             {
@@ -785,11 +787,12 @@ namespace ServerNodeLib
                 {
                     Batch tmp = dr[BatchTableKeys.BatchObject] as Batch;
                     if (tmp.IsQueued())
-                        queuedBatches++;
+                        queued++;
                     dr.BeginEdit();
                     dr[BatchTableKeys.BatchDuration] = now.Subtract(tmp.NodeBegin);
                     dr.EndEdit();
                 }
+                queuedBatches = queued;
             }
         }
 
@@ -933,7 +936,7 @@ namespace ServerNodeLib
                         r.DestName = br.ClientPath;
                         r.TransferChunkSize = ServerNodeSettings.Default.TransferChunkSize;
 
-                        using (FileStream fs = new FileStream(br.ServerPath, FileMode.Open))
+                        using (FileStream fs = new FileStream(br.ServerPath, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
                             byte[] hash = md5.ComputeHash(fs);
                             r.Md5Hash = Convert.ToBase64String(hash);
