@@ -131,6 +131,34 @@ namespace SchedulerTests
         }
 
         [Fact]
+        public void QueuedResultIsPostedOnlyOnceItsFilesAreTaken()
+        {
+            Server.AddBatchTemplate(Template(0, 1), "run");
+            Guid batch = Server.GetAvailableBatchJob(Server.AnnounceMyself("a")).BatchId;
+            File.WriteAllText("out_0.txt", "sent at last");
+            // A file where the server's results folder goes: the server takes no chunk.
+            File.WriteAllText("Results", "");
+            ResultCommunicationDispatcher dispatcher = new ResultCommunicationDispatcher();
+            GC.SuppressFinalize(dispatcher);
+            dispatcher.EnqueueMessage(new ResultInfo { BatchId = batch, IsSuccess = true },
+                new List<ResourceInfo> { new ResourceInfo { DestName = "out_0.txt", TransferChunkSize = 4 } });
+            Server.Start();
+            dispatcher.Start();
+            try
+            {
+                Thread.Sleep(2000);
+                File.Delete("Results");
+                Assert.True(WaitFor(() => Server.TotalBatches == 0, 25));
+            }
+            finally
+            {
+                dispatcher.Stop();
+            }
+            string dir = Directory.GetDirectories("Results").Single();
+            Assert.Equal("sent at last", File.ReadAllText(Path.Combine(dir, "out_0.txt")));
+        }
+
+        [Fact]
         public void NodeObeysKillJobAndChangeSettingFromTheServer()
         {
             ClientNodeSettings.Default.AllowServerControl = true;

@@ -320,6 +320,10 @@ namespace ClientNodeLib
                     }
                     cmdResult.EndTime = DateTime.Now;
                     result.CommandResults.Add( cmdResult );
+                    if(process != null)
+                    {
+                        process.Dispose();
+                    }
                 }
             }
             return true;

@@ -148,8 +148,9 @@ namespace ClientNodeLib
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.Instance.Report(LogType.Error, this, e.Message);
             }
         }
         #endregion
@@ -258,7 +259,9 @@ namespace ClientNodeLib
                                                     }
                                                     if (failures > 25)
                                                     {
-                                                        break;
+                                                        throw new CommunicationException(
+                                                            "Error sending file: " + clientName
+                                                        );
                                                     }
                                                 }
                                                 writeStream.Close();
@@ -305,7 +308,11 @@ namespace ClientNodeLib
                     }
                     finally
                     {
-                        if (client != null)
+                        if (client != null && client.State == CommunicationState.Faulted)
+                        {
+                            client.Abort();
+                        }
+                        else if (client != null)
                         {
                             client.Close();
                         }

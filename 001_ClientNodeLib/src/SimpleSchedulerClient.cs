@@ -126,12 +126,12 @@ namespace ClientNodeLib
                 catch(CommunicationException e)
                 {
                     this.OnNodeStateChange("Update Comm Exception (Timeout): " + e.Message);
-                    refreshTimeout = ClientNodeSettings.Default.LongTimeout;
+                    refreshTimeout = ClientNodeSettings.Default.ShortTimeout;
                 }
                 catch(Exception e)
                 {
                     this.OnNodeStateChange("Update Exception: " + e.Message);
-                    refreshTimeout = ClientNodeSettings.Default.LongTimeout;
+                    refreshTimeout = ClientNodeSettings.Default.ShortTimeout;
                 }
                 finally
                 {
@@ -139,6 +139,11 @@ namespace ClientNodeLib
                         && this.schedulerServerClient.State == CommunicationState.Opened)
                     {
                         this.schedulerServerClient.Close();
+                    }
+                    else if (this.schedulerServerClient != null
+                        && this.schedulerServerClient.State == CommunicationState.Faulted)
+                    {
+                        this.schedulerServerClient.Abort();
                     }
                 }
             }
@@ -154,11 +159,12 @@ namespace ClientNodeLib
                 myStatus.ErrorTimeout = (int)ClientNodeSettings.Default.ShortTimeout.TotalSeconds;
                 myStatus.NormalTimeout = (int)ClientNodeSettings.Default.LongTimeout.TotalSeconds;
 
-                if (job != null)
+                BatchJob current = this.job;
+                if (current != null)
                 {
-                    lock (this.job)
+                    lock (current)
                     {
-                        myStatus.BatchId = this.job.BatchId;
+                        myStatus.BatchId = current.BatchId;
                     }
                 }
                 else
