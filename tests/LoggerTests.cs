@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using CommonLib;
 using Xunit;
 
@@ -31,6 +33,26 @@ namespace SchedulerTests
             DataRow[] rows = table.Rows.Cast<DataRow>().ToArray();
             Assert.DoesNotContain(old, rows);
             Assert.Contains(recent, rows);
+        }
+
+        [Fact]
+        public void ReportsFromSeveralThreadsAndAStopKeepWholeLines()
+        {
+            string file = Path.GetTempFileName();
+            Logger.Instance.Start(file);
+            string text = new string('x', 20000);
+            int reported = 0;
+            Task[] reporters = Enumerable.Range(0, 4).Select(t => Task.Run(() =>
+            {
+                for (int i = 0; i < 100; i++, Interlocked.Increment(ref reported))
+                    Logger.Instance.Report(LogType.Warning, this, text + " " + t);
+            })).ToArray();
+            SpinWait.SpinUntil(() => reported >= 200, 5000);
+            Logger.Instance.Stop();
+            Task.WaitAll(reporters);
+            string[] lines = File.ReadAllLines(file);
+            Assert.True(lines.Length >= 200);
+            Assert.All(lines, l => Assert.Matches(" Warning LoggerTests\tx{20000} \\d$", l));
         }
     }
 }

@@ -58,23 +58,27 @@ namespace CommonLib {
 		/// </summary>
 		/// <param name="fileName">The name of the log file.</param>
 		public void Start(string fileName) {
-			if (writer != null) {
-				writer.Dispose();
+			lock (myLogTable) {
+				if (writer != null) {
+					writer.Dispose();
+					writer = null;
+				}
+				// Any earlier file is closed first, and an existing file of this name is overwritten.
+				writer = new StreamWriter(fileName);
 			}
-			// Any earlier file is closed first, and an existing file of this name is overwritten.
-			writer = new StreamWriter(fileName);
-
 		}
 
 		/// <summary>
 		/// Stops logging further messages.
 		/// </summary>
 		public void Stop() {
-			if (writer != null) {
-				writer.Close();
-				// Nulling the writer turns off file output in Report and makes repeated Stop calls
-				// harmless.
-				writer = null;
+			lock (myLogTable) {
+				if (writer != null) {
+					writer.Close();
+					// Nulling the writer turns off file output in Report and makes repeated Stop calls
+					// harmless.
+					writer = null;
+				}
 			}
 		}
 
@@ -92,26 +96,26 @@ namespace CommonLib {
 			// create the time stamp of the message
 			DateTime timestamp = DateTime.Now;
 
-			// check if file logging is on
-			if (writer != null) {
-				// Placeholders are {0} timestamp, {1} type, {2} source type name, {3} message. A
-				// null source is logged as "Object".
-				writer.WriteLine(
-					String.Format(
-						CommonLibSettings.Default.DefaultLogFormat,
-						timestamp,
-						type.ToString(),
-						source.GetType().Name,
-						message
-					)
-				);
-
-				// ensure immediate writing
-				writer.Flush();
-			}
-
-			// lock the main log table for safe processing
+			// lock the main log table, which also guards the file, for safe processing
 			lock (myLogTable) {
+				// check if file logging is on
+				if (writer != null) {
+					// Placeholders are {0} timestamp, {1} type, {2} source type name, {3} message. A
+					// null source is logged as "Object".
+					writer.WriteLine(
+						String.Format(
+							CommonLibSettings.Default.DefaultLogFormat,
+							timestamp,
+							type.ToString(),
+							source.GetType().Name,
+							message
+						)
+					);
+
+					// ensure immediate writing
+					writer.Flush();
+				}
+
                 // append the message
                 DataRow row = myLogTable.NewRow();
                 // The table keeps time, type and message only; the source reaches just the file.
