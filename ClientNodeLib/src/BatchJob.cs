@@ -170,7 +170,7 @@ namespace ClientNodeLib
                     }
                     finally
                     {
-                        if (fs != null) ((IDisposable)fs).Dispose();
+                        if (fs != null) fs.Dispose();
                     }
                 }
                 if(downloadResource)
@@ -194,7 +194,7 @@ namespace ClientNodeLib
                     }
                     finally
                     {
-                        if (writeStream != null) ((IDisposable)writeStream).Dispose();
+                        if (writeStream != null) writeStream.Dispose();
                     }
                     result.TransferSuccessfully = true;
 
@@ -224,8 +224,8 @@ namespace ClientNodeLib
                 cmdResult.Arguments = command.Arguments;
                 cmdResult.StartTime = DateTime.Now;
 
-                int timeoutMs = command.MaxTimeSeconds * 10;
-                int minTimeoutMS = command.MinTimeSeconds * 10;
+                int maxTenths = command.MaxTimeSeconds * 10;
+                int minTenths = command.MinTimeSeconds * 10;
 
                 try
                 {
@@ -244,7 +244,7 @@ namespace ClientNodeLib
                     );
                     startInfo.WorkingDirectory = command.Path;
                     process = Process.Start(startInfo);
-                    int timeout = timeoutMs;
+                    int timeout = maxTenths;
                     while(timeout >= 0)
                     {
                         process.Refresh();
@@ -256,11 +256,11 @@ namespace ClientNodeLib
                         Thread.Sleep(100);
                     }
 
-                    int secondsExecuted = timeoutMs - timeout;
+                    int tenthsExecuted = maxTenths - timeout;
 
                     if(!process.HasExited)
                     {
-                        timeout = timeoutMs;
+                        timeout = maxTenths;
                         while(!process.HasExited && timeout >= 0)
                         {
                             process.Refresh();
@@ -273,14 +273,14 @@ namespace ClientNodeLib
                             process.Kill();
                         }
                     }
-                    if(secondsExecuted >= timeoutMs || secondsExecuted < minTimeoutMS)
+                    if(tenthsExecuted >= maxTenths || tenthsExecuted < minTenths)
                     {
                         throw new TimeoutException(
                             string.Format(
                                 ExceptionMessages.ProcessTimeoutMessage,
                                 command.Command,
                                 command.Arguments,
-                                secondsExecuted / 10
+                                tenthsExecuted / 10
                             )
                         );
                     }

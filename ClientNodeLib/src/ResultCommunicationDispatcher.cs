@@ -113,7 +113,7 @@ namespace ClientNodeLib
                         }
                         finally
                         {
-                            if (sr != null) ((IDisposable)sr).Dispose();
+                            if (sr != null) sr.Dispose();
                         }
                     }
                 }
@@ -202,7 +202,7 @@ namespace ClientNodeLib
                             );
                         }
 
-                        List<ResultQueueItem> unsentPosts = new List<ResultQueueItem>();
+                        List<ResultQueueItem> sentPosts = new List<ResultQueueItem>();
                         foreach (ResultQueueItem post in this.queue)
                         {
                             try
@@ -218,7 +218,7 @@ namespace ClientNodeLib
                                         byte[] data = new byte[0];
                                         if (File.Exists(file))
                                         {
-                                            FileStream writeStream = new FileStream(
+                                            FileStream readStream = new FileStream(
                                                 file,
                                                 FileMode.Open
                                             );
@@ -227,10 +227,10 @@ namespace ClientNodeLib
                                                 long offset = 0;
                                                 int chunk = 0;
                                                 int failures = 0;
-                                                while (offset <= writeStream.Length)
+                                                while (offset <= readStream.Length)
                                                 {
                                                     int size = (int)Math.Min(
-                                                        writeStream.Length - offset,
+                                                        readStream.Length - offset,
                                                         post.ChunkSize
                                                     );
                                                     if (size < 0)
@@ -240,7 +240,7 @@ namespace ClientNodeLib
                                                     else
                                                     {
                                                         data = new byte[size];
-                                                        writeStream.Read(data, 0, data.Length);
+                                                        readStream.Read(data, 0, data.Length);
                                                         if (client.PostResourceChunk(
                                                              post.BatchId,
                                                              clientName,
@@ -264,11 +264,11 @@ namespace ClientNodeLib
                                                         );
                                                     }
                                                 }
-                                                writeStream.Close();
+                                                readStream.Close();
                                             }
                                             finally
                                             {
-                                                if (writeStream != null) ((IDisposable)writeStream).Dispose();
+                                                if (readStream != null) readStream.Dispose();
                                             }
                                         }
                                     }
@@ -287,7 +287,7 @@ namespace ClientNodeLib
                                     {
                                         Directory.Delete(copyDir, true);
                                     }
-                                    unsentPosts.Add(post);
+                                    sentPosts.Add(post);
                                 }
                             }
                             catch (ThreadAbortException)
@@ -298,9 +298,9 @@ namespace ClientNodeLib
                             {
                             }
                         }
-                        foreach (ResultQueueItem unsentPost in unsentPosts)
+                        foreach (ResultQueueItem sentPost in sentPosts)
                         {
-                            this.queue.Remove(unsentPost);
+                            this.queue.Remove(sentPost);
                         }
                     }
                     catch (Exception)

@@ -304,7 +304,6 @@ namespace ClientNodeLib
                             {
                                 parsedValue = 1;
                             }
-                            param = parsedValue;
                             param = TimeSpan.FromSeconds(parsedValue);
                         }
                     }
