@@ -454,7 +454,6 @@ namespace ServerNodeLib
                 b.Result = result;
 
                 BatchGroup bg = b.BatchGroup;
-                NodeStatus complete = GetNode(b.NodeId);
 
                 if (result.IsSuccess)
                 {
@@ -629,8 +628,8 @@ namespace ServerNodeLib
             {
                 foreach( DataRow dr in batches.Rows )
                 {
-                    Guid nId = (Guid)dr[BatchTableKeys.BatchId];
-                    if(nId.Equals(batchId))
+                    Guid bId = (Guid)dr[BatchTableKeys.BatchId];
+                    if(bId.Equals(batchId))
                         toRemove.Add(dr);
                 }
                 foreach( DataRow dr in toRemove )
@@ -854,8 +853,8 @@ namespace ServerNodeLib
             {
                 foreach (DataRow dr in nodes.Rows)
                 {
-                    Guid ns = (Guid)dr[NodesTableKeys.NodeId];
-                    if (ns.Equals(nodeId))
+                    Guid nId = (Guid)dr[NodesTableKeys.NodeId];
+                    if (nId.Equals(nodeId))
                     {
                         return dr[NodesTableKeys.Status] as NodeStatus;
                     }
@@ -898,10 +897,6 @@ namespace ServerNodeLib
             Batch b = GetBatch( batchId );
             if (b == null)
                 return null;
-
-            //Create a resource info for the chunk size
-            ResourceInfo ri = new ResourceInfo();
-            ri.TransferChunkSize = ServerNodeSettings.Default.TransferChunkSize;
 
             //Walk over the dependancies to find the resource
             BatchResource targetResource = null;
